@@ -14,7 +14,7 @@ namespace JaldeNia
     /// <summary>
     ///     ///Объект, методы которого вызываются из последующих кнопок
     /// </summary>
-    public class CallbackObjectForJs
+    public partial class CallbackObjectForJs
     {
         private static string EscapeForJs(string value)
         {

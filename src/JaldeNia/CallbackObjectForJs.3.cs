@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
 using System.Net.Http;
 using System.Threading;
-using FrontendAPI;
+using static JaldeNia.FrontendAPI;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using RestSharp;
@@ -16,7 +16,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace JaldeNia
 {
-    public class CallbackObjectForJs
+    public partial class CallbackObjectForJs
     {
         public void getNotifications(string game, string lang, string callback_function)
         {

@@ -7,7 +7,7 @@ using static JaldeNia.FrontendAPI;
 
 namespace JaldeNia
 {
-  public class CallbackObjectForJs
+  public partial class CallbackObjectForJs
   {
 
     public void getSystemNotifications(string game, string lang, string callback_function)

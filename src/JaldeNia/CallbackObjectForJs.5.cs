@@ -14,7 +14,7 @@ using System.Web;
 
 namespace JaldeNia
 {
-    public class CallbackObjectForJs
+    public partial class CallbackObjectForJs
     {
         public void makePayment(string payment_method, string summ, string callback_function)
         {
@@ -243,7 +243,7 @@ namespace JaldeNia
                         }
 
                         RemoveEmptyDirs(Games.GamePath(gameType));
-                        Games.Status(gameType, Games.GameStatus.NotInstalled);
+                        Games.Status(gameType, Games.GameStatus.needinstall);
                         Games.GamePath(gameType, null);
 
                         Form1.chromeBrowser.ExecuteScriptAsync(callback_function_done + "('done')");
@@ -257,7 +257,7 @@ namespace JaldeNia
 
                 t.Start();
 
-                Games.Status(gameType, Games.GameStatus.Deleting);
+                Games.Status(gameType, Games.GameStatus.deleting);
             }
             catch (System.Exception e)
             {

@@ -1,12 +1,22 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace JaldeNia
 {
     public partial class CallbackObjectForJs
     {
+        // Download progress of each game, kept while its files are fetched.
+        private readonly Dictionary<Games.GameType, long> processed_size = new Dictionary<Games.GameType, long>();
+        private readonly Dictionary<Games.GameType, long> total_size = new Dictionary<Games.GameType, long>();
+        private readonly Dictionary<Games.GameType, int> files_left = new Dictionary<Games.GameType, int>();
+        private DateTime lastSpeedCalculateTime = DateTime.Now;
+        private TimeSpan updateDuration = new TimeSpan(0, 0, 5);
+        private long lastProcessedSizeForSpeedCalc = 0;
+        private readonly FrontendAPI.GameLoadPercent get_game_load_percent = new FrontendAPI.GameLoadPercent();
+
         private string getGameLoadPercent(Games.GameType gameType)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), gameType);

@@ -512,5 +512,20 @@ namespace JaldeNia
                 Logger.Exception(MethodInfo.GetCurrentMethod(), e);
             }
         }
+
+        /// <summary>
+        /// Posts an analytics event, with this machine's hwid, to the server.
+        /// </summary>
+        private void send_analytic(string event_name, string value)
+        {
+            Logger.Method(MethodInfo.GetCurrentMethod(), event_name, value);
+            ServerRequest.MakeRequest(JObject.FromObject(new
+            {
+                method = "analytics",
+                @event = event_name,
+                value = value,
+                hwid = UserFunctions.GetHardwareUid()
+            }).ToString(Newtonsoft.Json.Formatting.None), ServerRequest.analytics_server, "");
+        }
     }
 }

@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds the launcher and its tests, then runs every test under Mono inside Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+packages="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
+dotnet build tests/launcher.Tests.csproj -nologo -v q
+# A fresh home keeps the tests' registry (Mono keeps it under ~/.mono) apart from the user's.
+HOME="$(mktemp -d)" MONO_IOMAP=all xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+  tests/bin/Debug/net48/launcher.Tests.dll -parallel none

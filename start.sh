@@ -3,6 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build src/launcher.csproj -nologo -v q >&2
+dotnet build stubs/l2client/l2client.csproj -nologo -v q >&2
 # The stand-in of the launcher's server runs while the launcher does.
 python3 stubs/server/server.py 2>>"${TMPDIR:-/tmp}/launcher-server.log" &
 server=$!

@@ -49,6 +49,12 @@ namespace launcher.Tests
             throw new TimeoutException("no script " + function);
         }
 
+        /// <summary>How many scripts calling the named function have come and not been read yet.</summary>
+        public static int Count(string function)
+        {
+            return output.Count(l => l.StartsWith("script " + function + "("));
+        }
+
         /// <summary>The argument of the callback, read back from the JavaScript string literal it was sent as.</summary>
         public static string Answer(string function, int seconds = 20)
         {
@@ -83,6 +89,11 @@ namespace launcher.Tests
                     if (value == '\n') { lines.Add(current.ToString().TrimEnd('\r')); current.Clear(); }
                     else current.Append(value);
                 }
+            }
+
+            public int Count(Func<string, bool> match)
+            {
+                lock (lines) return lines.Count(match);
             }
 
             public string Take(Func<string, bool> match)

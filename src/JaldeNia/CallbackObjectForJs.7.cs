@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Threading;
 using CefSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,7 +17,7 @@ namespace JaldeNia
     {
         private static bool IsInsideGameFolder(string game_folder, string path)
         {
-            string basePath = Path.GetFullPath(game_folder + @"\").TrimEnd('\\', '/') + @"\";
+            string basePath = Path.GetFullPath(game_folder + @"\").TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(path);
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
@@ -219,6 +222,92 @@ namespace JaldeNia
                 Logger.Exception(MethodBase.GetCurrentMethod(), ex);
             }
             return files_to_update;
+        }
+
+        /// <summary>
+        /// Checks the game's files against the server's list in the given mode, then downloads
+        /// each file that must be updated. The progress goes to callback_function_percent after
+        /// each file, and 'done' or 'error' to callback_function_done.
+        /// </summary>
+        public void updateGame(string gameName, string check_mode, string callback_function_percent, string callback_function_done)
+        {
+            Logger.Method(MethodBase.GetCurrentMethod(), new[] { gameName, check_mode, callback_function_percent, callback_function_done });
+
+            try
+            {
+                GameType gameType = (GameType)Enum.Parse(typeof(GameType), gameName, true);
+                launcher.GameCheckMode gameCheckMode = (launcher.GameCheckMode)Enum.Parse(typeof(launcher.GameCheckMode), check_mode, true);
+
+                Thread t = new Thread(() =>
+                {
+                    try
+                    {
+                        launcher.ScreenSaverDisabler.PreventScreensaver(true);
+                        Games.Status(gameType, GameStatus.checking);
+                        List<game_file_data_from_server> files = get_files_to_update(gameType, gameCheckMode);
+                        Games.Status(gameType, GameStatus.downloading);
+
+                        processed_size[gameType] = 0;
+                        total_size[gameType] = files.Sum(file => file.Size);
+                        files_left[gameType] = files.Count;
+
+                        foreach (game_file_data_from_server file in files)
+                        {
+                            string temp_path = Games.GameTempPath(gameType) + file.LocalName;
+                            string local_path = Games.GamePath(gameType) + file.LocalName;
+                            Directory.CreateDirectory(Path.GetDirectoryName(temp_path));
+                            using (WebClient client = new WebClient())
+                            {
+                                client.DownloadFile(file.ServerName, temp_path);
+                            }
+                            Directory.CreateDirectory(Path.GetDirectoryName(local_path));
+                            File.Delete(local_path);
+                            File.Move(temp_path, local_path);
+                            File.SetLastWriteTime(local_path, UserFunctions.UnixTimeStampToDateTime(double.Parse(file.FileTimeLastWrited)));
+
+                            processed_size[gameType] += file.Size;
+                            files_left[gameType]--;
+                            Form1.chromeBrowser.ExecuteScriptAsync(callback_function_percent + "('" + getGameLoadPercent(gameType) + "')");
+                        }
+
+                        Games.Status(gameType, GameStatus.readytoplay);
+                        Form1.chromeBrowser.ExecuteScriptAsync(callback_function_done + "('done')");
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Exception(MethodBase.GetCurrentMethod(), e);
+                        Games.Status(gameType, GameStatus.needupdate);
+                        Form1.chromeBrowser.ExecuteScriptAsync(callback_function_done + "('error')");
+                    }
+                    finally
+                    {
+                        launcher.ScreenSaverDisabler.PreventScreensaver(false);
+                    }
+                });
+
+                t.Start();
+            }
+            catch (Exception e)
+            {
+                Logger.Exception(MethodBase.GetCurrentMethod(), e);
+            }
+        }
+
+        /// <summary>
+        /// Starts the game's client with the account; a run with an account is counted in the
+        /// game account history. False when the account's password must be set first.
+        /// </summary>
+        public bool runGame(string gameName, string account, string password, string proxy)
+        {
+            Logger.Method(MethodBase.GetCurrentMethod(), gameName, account, "***", proxy);
+
+            GameType gameType = (GameType)Enum.Parse(typeof(GameType), gameName, true);
+            bool started = Games.RunGame(gameType, account, password, proxy);
+            if (started && account != "")
+            {
+                GameAccountHistories.Instance().RunGame(gameType, account);
+            }
+            return started;
         }
     }
 }

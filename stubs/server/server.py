@@ -6,6 +6,7 @@ a form body, the session in the session_id or id_mw cookie) and the JSON address
 body). Answers come from data.json beside it. It listens on the address of the ServerAddress
 setting in src/App.config. Nothing is ever paid: no balance is ever raised.
 """
+import hashlib
 import json
 import os
 import secrets
@@ -13,9 +14,10 @@ import sys
 import xml.etree.ElementTree as ElementTree
 from http.cookies import SimpleCookie
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, urlparse
+from urllib.parse import parse_qs, unquote, urlparse
 
 HERE = os.path.dirname(os.path.abspath(__file__))
+GAMES = os.path.join(HERE, "games")  # each game's files, as the launcher installs them
 DATA = json.load(open(os.path.join(HERE, "data.json"), encoding="utf-8"))
 SESSIONS = {}      # session id -> user
 AUTH_TOKENS = {}   # 2FA auth token -> user
@@ -145,6 +147,26 @@ def analytics(body):
     return {"status": "success"}
 
 
+def game_update(body):
+    """The game's file list, computed from its folder under games/; files in system/ are important."""
+    game = body.get("game", "")
+    folder = os.path.join(GAMES, game)
+    files = []
+    for root, _, names in os.walk(folder) if game in os.listdir(GAMES) else []:
+        for name in sorted(names):
+            path = os.path.join(root, name)
+            relative = os.path.relpath(path, folder)
+            data = open(path, "rb").read()
+            files.append({"local_name": relative.replace(os.sep, "\\"),
+                          "server_name": "%s/files/%s/%s" % (BASE, game, relative.replace(os.sep, "/")),
+                          "size": len(data), "zip_size": len(data), "md5_hash": hashlib.md5(data).hexdigest(),
+                          "crc": "", "crc_zip": "", "is_force": 0, "already_downloaded": 0, "prev_downloaded": 0,
+                          "file_time_last_writed": str(int(os.path.getmtime(path))),
+                          "is_important": 1 if relative.startswith("system" + os.sep) else 0, "is_except": "0"})
+    deleted = [{"local_name": name} for name in DATA["files_for_delete"].get(game, [])]
+    return {"result_json_files_arr": files, "files_for_delete": deleted}
+
+
 JSON_ADDRESSES = {
     "news": by_game("news", "news"),
     "notifications": by_game("notifications", "notifications"),
@@ -153,6 +175,7 @@ JSON_ADDRESSES = {
     "proxy_list": by_game("proxies", "proxies"),
     "multilang": lambda body: DATA["multilang"].get(body.get("lang_code"), {}),
     "analytics": analytics,
+    "game_update": game_update,
 }
 
 
@@ -182,6 +205,9 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(200, handler(params, user, self.client_address[0]))
         if name in JSON_ADDRESSES and body:
             return self.answer(200, JSON_ADDRESSES[name](json.loads(body)))
+        path = os.path.realpath(os.path.join(GAMES, unquote(name[len("files/"):])))
+        if name.startswith("files/") and path.startswith(GAMES + os.sep) and os.path.isfile(path):
+            return self.answer(200, open(path, "rb").read())
         if name == "analytics":
             return self.answer(200, ANALYTICS)
         self.answer(404, {"status": "error", "text": "not.found"})

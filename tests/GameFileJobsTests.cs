@@ -127,8 +127,8 @@ namespace launcher.Tests
         {
             string folder = NewGameFolder("AutoFarmNew");
             Update("AutoFarmNew", "Fast");
-            string[] run = Run(folder, "runGame [\"AutoFarmNew\", \"hero\", \"p w\", \"\"]", "true");
-            Assert.Equal(new[] { "-ini=L2L.ini", "account=hero", "password=p w", "proxy=", folder }, run);
+            string[] run = Run(folder, "runGame [\"AutoFarmNew\", \"hero\", \"p w\", \"Frankfurt\"]", "true");
+            Assert.Equal(new[] { "-ini=L2L.ini", "account=hero", "password=p w", folder }, run);
             Assert.Contains("ServerAddr=" + new Uri(ServerRequest.analytics_server).Host, File.ReadAllText(Path.Combine(folder, "system", "L2L.ini")));
 
             Page.Run("getGameAccountsHistory [\"AutoFarmNew\", \"history\"]");

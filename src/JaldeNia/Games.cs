@@ -475,7 +475,7 @@ namespace JaldeNia
 
                 if (proxy != null)
                 {
-                    if (game != GameType.AutoFarmBasic || game != GameType.AutoFarmNew)
+                    if (game != GameType.AutoFarmBasic && game != GameType.AutoFarmNew)
                     {
                         gameP.StartInfo.Arguments += " " + QuoteArgument("proxy=" + proxy);
                     }

@@ -250,6 +250,8 @@ namespace JaldeNia
                         processed_size[gameType] = 0;
                         total_size[gameType] = files.Sum(file => file.Size);
                         files_left[gameType] = files.Count;
+                        lastProcessedSizeForSpeedCalc = 0;
+                        lastSpeedCalculateTime = DateTime.Now;
 
                         foreach (game_file_data_from_server file in files)
                         {

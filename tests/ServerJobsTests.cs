@@ -125,14 +125,17 @@ namespace launcher.Tests
         [Fact]
         public void PaymentsRedirectAndSpendNoMoreThanTheBalance()
         {
-            SignIn();
+            Assert.Equal("success", (string)Answer("authorization [\"o'hara@example.com\", \"secret\", false, \"signedIn\"]", "signedIn")["status"]);
             Assert.Equal("card", (string)Answer("getPaymentSystemMethods [\"methods\"]", "methods")["methods"][0]["id"]);
 
             string redirect = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "temp", "htm_redirect.html");
-            JToken card = Answer("makePayment [\"card\", \"100\", \"paidByCard\"]", "paidByCard");
+            Page.Run("makePayment [\"card\", \"100\", \"paidByCard\"]");
+            // The answer is sent as a string literal that the page can read, apostrophes included.
+            JToken card = JToken.Parse((string)JToken.Parse(Page.Script("paidByCard")));
             Assert.Equal("100", (string)card["post"]["sum"]);
             Thread.Sleep(500);
             Assert.Contains("<form action='" + (string)card["location"] + "' id='redirect_form' method='POST'><input type='hidden' name='sum' value='100'>", File.ReadAllText(redirect));
+            Assert.Contains("<input type='hidden' name='email' value='o&#39;hara@example.com'>", File.ReadAllText(redirect));
             JToken wallet = Answer("makePayment [\"wallet\", \"5\", \"paidByWallet\"]", "paidByWallet");
             Thread.Sleep(500);
             Assert.Contains("window.location.href='" + (string)wallet["location"] + "'", File.ReadAllText(redirect));

@@ -46,7 +46,7 @@ namespace JaldeNia
                     if (gameJson.Equals(""))
                         return;
 
-                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + gameJson + "')");
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + JsonConvert.ToString(gameJson, '\'') + ")");
 
                     dynamic Jo = JObject.Parse(gameJson);
 
@@ -63,8 +63,8 @@ namespace JaldeNia
                         html += "<form action='" + response_link + "' id='redirect_form' method='POST'>";
                         if (response_data != null)
                             foreach (dynamic post in response_data)
-                                html += "<input type='hidden' name='" + (string)post.Name + "' value='" + (string)post.Value + "'>";
-                        html += "</form><script>setTimeout(document.getElementById('redirect_form').submit(),200)</script>";
+                                html += "<input type='hidden' name='" + (string)post.Name + "' value='" + HttpUtility.HtmlAttributeEncode((string)post.Value) + "'>";
+                        html += "</form><script>setTimeout(function() {document.getElementById('redirect_form').submit()},200)</script>";
 
                         if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\temp\\")) Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\temp\\");
 
@@ -118,7 +118,7 @@ namespace JaldeNia
                     RRequestJson.AddParameter("sid", Form1.global_game_server);
 
                     gameJson = ServerRequest.MakeApiRequest(RRequestJson);
-                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + gameJson + "')");
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + JsonConvert.ToString(gameJson, '\'') + ")");
                 }
                 catch (System.Exception e)
                 {

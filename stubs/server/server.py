@@ -104,7 +104,7 @@ def checkout(p, user, client_ip):
     method = next((m for m in DATA["payment_methods"] if m["id"] == p.get("payment_method")), None)
     if method is None or not p.get("sum", "").isdigit():
         return {"status": "danger", "text": "bad.payment"}
-    fields = {"sum": p["sum"], "mid": str(user["mid"]), "order": secrets.token_hex(6)}
+    fields = {"sum": p["sum"], "mid": str(user["mid"]), "email": user["email"], "order": secrets.token_hex(6)}
     if method["post"]:
         return {"status": "success", "location": BASE + method["url"], "post": fields}
     return {"status": "success", "location": "%s%s?sum=%s&order=%s" % (BASE, method["url"], fields["sum"], fields["order"])}

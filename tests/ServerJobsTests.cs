@@ -113,8 +113,10 @@ namespace launcher.Tests
             Assert.Equal("<p>It's here</p>", (string)news["all_news"][0]["content_html"]);
             Assert.Empty(Answer("getNews [\"AutoFarmNew\", \"en\", \"noNews\"]", "noNews")["all_news"]);
 
-            JToken all = Answer("getNotifications [\"l2rOld\", \"en\", \"notifications\"]", "notifications")[1]["all"]["all_notifications"];
-            Assert.Equal(new[] { "a1", "g1" }, new[] { (string)all[0]["unique_id"], (string)all[1]["unique_id"] });
+            JToken notifications = Answer("getNotifications [\"l2rOld\", \"en\", \"notifications\"]", "notifications");
+            Assert.Equal("l2rOld", (string)notifications[0]["l2rOld"]["game"]);
+            Assert.Equal("g1", (string)notifications[0]["l2rOld"]["all_notifications"].Single()["unique_id"]);
+            Assert.Equal("a1", (string)notifications[1]["all"]["all_notifications"].Single()["unique_id"]);
             JToken system = Answer("getSystemNotifications [\"l2rOld\", \"en\", \"system\"]", "system");
             Assert.Equal("s1", (string)system[0]["l2rOld"]["all_system_notifications"][0]["unique_id"]);
             Assert.Equal("success", (string)system[1]["all"]["status"]);

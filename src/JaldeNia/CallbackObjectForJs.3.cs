@@ -71,7 +71,7 @@ namespace JaldeNia
 							notification_tmp.url = notification.url;
 							notification_tmp.status = notification.status;
 							notification_tmp.unique_id = notification.unique_id;
-							all_notifications.Add(notification_tmp);
+							locale_notifications.Add(notification_tmp);
 						}
 						notify_to_frontend.all_notifications = all_notifications;
 
@@ -82,6 +82,9 @@ namespace JaldeNia
 					Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(),  e);
 					notify_to_frontend.status = "error";
 				}
+
+				notify_to_frontend.all_notifications = locale_notifications;
+				all_json = JObject.FromObject(notify_to_frontend).ToString(Newtonsoft.Json.Formatting.None);
 
 				/////////////////////////////// all notification /////////////////////////////////////////
 				notify_to_frontend.status = "success";
@@ -129,9 +132,6 @@ namespace JaldeNia
 				List<Notify> all_sorted_by_date = all_notifications.OrderBy((Notify o) => o.date).ToList(); //Date sorting by string in the default format
 				notify_to_frontend.all_notifications = all_sorted_by_date;
 				notifications_to_js = JObject.FromObject(notify_to_frontend).ToString(Newtonsoft.Json.Formatting.None);
-
-				notify_to_frontend.all_notifications = locale_notifications;
-				all_json = JObject.FromObject(notify_to_frontend).ToString(Newtonsoft.Json.Formatting.None);
 
 
 				string answer_to_js = "[{" + JsonConvert.ToString(game) + ": " + all_json + "},{\"all\":" + notifications_to_js + "}]";

@@ -60,9 +60,12 @@ namespace launcher.Tests
                 Assert.Equal(File.GetLastWriteTime(Path.Combine(served, "AutoFarmNew", file)).ToString(), File.GetLastWriteTime(Path.Combine(folder, file)).ToString());
             }
 
+            // The player's settings (option.ini, excepted on the server) are left as changed.
+            Page.Run("setGameLanguage [\"AutoFarmNew\", \"en\"]");
             File.AppendAllText(Path.Combine(folder, "readme.txt"), "changed");
             JToken[] update = Update("AutoFarmNew", "Fast");
             Assert.Single(update);
+            Assert.Equal("en", Page.Call("getGameLanguage [\"AutoFarmNew\"]"));
             Assert.Equal(new FileInfo(Path.Combine(served, "AutoFarmNew", "readme.txt")).Length, (long)update[0]["bytes_total"]);
             Assert.Equal(File.ReadAllText(Path.Combine(served, "AutoFarmNew", "readme.txt")), File.ReadAllText(Path.Combine(folder, "readme.txt")));
         }

@@ -57,7 +57,7 @@ namespace JaldeNia
                 {
                     files_count += 1;
                 }
-                dynamic files_for_delete = jObject["files_for_delete"];
+                dynamic files_for_delete = jObject["files_for_delete"] ?? new JArray();
                 int files_for_delete_count = 0;
                 foreach (dynamic file_data in files_for_delete)
                 {
@@ -125,7 +125,7 @@ namespace JaldeNia
                                 {
                                     need_update = false;
                                 }
-                                if (length != Convert.ToInt64((string)file_data.size))
+                                else if (length != Convert.ToInt64((string)file_data.size))
                                 {
                                     need_update = true;
                                     Logger.Debug("fast Не совпадает размер " + game_folder + @"\" + file_data.local_name);
@@ -154,7 +154,7 @@ namespace JaldeNia
                                 {
                                     need_update = false;
                                 }
-                                if (length != Convert.ToInt64((string)file_data.size))
+                                else if (length != Convert.ToInt64((string)file_data.size))
                                 {
                                     need_update = true;
                                     Logger.Debug("Не совпадает размер " + game_folder + @"\" + file_data.local_name);

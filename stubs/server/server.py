@@ -148,7 +148,8 @@ def analytics(body):
 
 
 def game_update(body):
-    """The game's file list, computed from its folder under games/; files in system/ are important."""
+    """The game's file list, computed from its folder under games/; files in system/ are important,
+    those in except_files (the player's settings) excepted. A game with no files for delete gets no such list."""
     game = body.get("game", "")
     folder = os.path.join(GAMES, game)
     files = []
@@ -162,9 +163,12 @@ def game_update(body):
                           "size": len(data), "zip_size": len(data), "md5_hash": hashlib.md5(data).hexdigest(),
                           "crc": "", "crc_zip": "", "is_force": 0, "already_downloaded": 0, "prev_downloaded": 0,
                           "file_time_last_writed": str(int(os.path.getmtime(path))),
-                          "is_important": 1 if relative.startswith("system" + os.sep) else 0, "is_except": "0"})
+                          "is_important": 1 if relative.startswith("system" + os.sep) else 0, "is_except": "1" if relative.replace(os.sep, "\\") in DATA["except_files"].get(game, []) else "0"})
     deleted = [{"local_name": name} for name in DATA["files_for_delete"].get(game, [])]
-    return {"result_json_files_arr": files, "files_for_delete": deleted}
+    answer = {"result_json_files_arr": files}
+    if deleted:
+        answer["files_for_delete"] = deleted
+    return answer
 
 
 JSON_ADDRESSES = {

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using JaldeNia;
 using Newtonsoft.Json.Linq;
@@ -43,6 +44,12 @@ namespace launcher.Tests
             Assert.Equal("success", (string)verified["status"]);
             Assert.Equal(102, (int)verified["mid"]);
             Assert.Equal("guarded@example.com", ListMAccounts.Instance().GetActiveMA().Login);
+            Assert.Equal("guard", ListMAccounts.Instance().GetActiveMA().Password);
+
+            // A failed sign-in whose reply has no user or master account data still answers the page.
+            typeof(CallbackObjectForJs).GetMethod("parseSignIn", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new CallbackObjectForJs(), new object[] { "player@example.com", "secret", "{\"status\":\"error\",\"text\":\"blocked\"}", "failed", false });
+            Assert.Equal("blocked", (string)JToken.Parse(Page.Answer("failed"))["text"]);
         }
 
         [Fact]

@@ -197,6 +197,7 @@ namespace JaldeNia
                             text = "bad.internet.connection",
                             input = ""
                         })) + ")");
+                        return;
                     }
                     dynamic val = JObject.Parse(text);
                     // Only status, text and time_show are forwarded to the page.
@@ -210,8 +211,13 @@ namespace JaldeNia
                 }
                 catch (Exception ex)
                 {
-                    // Errors here are only logged, and the page receives no callback.
                     Logger.Exception(MethodBase.GetCurrentMethod(), ex);
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(JsonConvert.SerializeObject(new
+                    {
+                        status = "error",
+                        text = "bad.internet.connection",
+                        input = ""
+                    })) + ")");
                 }
             });
 			thread.Start();
@@ -259,14 +265,18 @@ namespace JaldeNia
                     }
                     else
                     {
-                        // The save_password flag is not passed on here, and false is used in its
-                        // place.
-                        parseSignIn(login, password, text, callback_function, false);
+                        parseSignIn(login, password, text, callback_function, save_password);
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.Exception(MethodBase.GetCurrentMethod(), ex);
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(JsonConvert.SerializeObject(new
+                    {
+                        status = "error",
+                        text = "bad.internet.connection",
+                        input = ""
+                    })) + ")");
                 }
             });
 			thread.Start();

@@ -70,7 +70,7 @@ namespace JaldeNia
                 send_analytic("login_launcher", login);
                 ListMAccounts.Instance().Used(login, (save_password ? password : ""), (string)obj.session_data.session_id, content);
             }
-            result = JsonConvert.SerializeObject(new { status = obj.status, text = obj.text, input = obj.input, two_factor = obj.user_data.two_factor, mid = obj.master_account.mid });
+            result = JsonConvert.SerializeObject(new { status = obj.status, text = obj.text, input = obj.input, two_factor = obj.user_data?.two_factor, mid = obj.master_account?.mid });
 
             Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + result.Replace("\\", "\\\\").Replace("'", "\\'") + "')");
         }

@@ -110,6 +110,13 @@ namespace launcher.Tests
             Assert.True((bool)inside.Invoke(null, new object[] { folder, Path.Combine(folder, "system", "x") }));
             Assert.False((bool)inside.Invoke(null, new object[] { folder, Path.Combine(folder, "..", "x") }));
             Assert.False((bool)inside.Invoke(null, new object[] { folder, folder + "2/x" }));
+
+            // Temporary files, marked with $ or ~ or both, go in every folder below.
+            Directory.CreateDirectory(Path.Combine(folder, "system"));
+            File.WriteAllText(Path.Combine(folder, "$save~.tmp"), "");
+            File.WriteAllText(Path.Combine(folder, "system", "l2~.tmp"), "");
+            typeof(CallbackObjectForJs).GetMethod("DeleteTempFiles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new CallbackObjectForJs(), new object[] { folder });
+            Assert.Equal(new[] { Path.Combine(folder, "saved.txt") }, Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
         }
 
         /// <summary>Runs the game and returns the lines its client stand-in wrote.</summary>

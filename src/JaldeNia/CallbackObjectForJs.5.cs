@@ -145,7 +145,7 @@ namespace JaldeNia
                         File.SetAttributes(file.FullName, FileAttributes.Normal);
                         file.Delete();
                     }
-                    if (file.Name.Contains("~"))
+                    else if (file.Name.Contains("~"))
                     {
                         File.SetAttributes(file.FullName, FileAttributes.Normal);
                         file.Delete();
@@ -235,10 +235,10 @@ namespace JaldeNia
                             {
                                 if (file.Exists) file.Delete();
 
-                                double percent = Math.Round((double)current * 100 / deleting_files.Count, 2);
-                                Form1.chromeBrowser.ExecuteScriptAsync(callback_function_percent + "(" + percent.ToString() + ")");
-
                                 current++;
+
+                                double percent = Math.Round((double)current * 100 / deleting_files.Count, 2);
+                                Form1.chromeBrowser.ExecuteScriptAsync(callback_function_percent + "(" + percent.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                             }
                         }
 
@@ -255,9 +255,9 @@ namespace JaldeNia
                     }
                 });
 
-                t.Start();
-
                 Games.Status(gameType, Games.GameStatus.deleting);
+
+                t.Start();
             }
             catch (System.Exception e)
             {
@@ -274,7 +274,8 @@ namespace JaldeNia
         public string getGameContentBlock(string game)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), new[] { game });
-            string contents = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\content-templates\\" + game + "-content.txt");
+            string template = AppDomain.CurrentDomain.BaseDirectory + "\\content-templates\\" + game + "-content.txt";
+            string contents = File.Exists(template) ? File.ReadAllText(template) : "";
             if (contents == "") contents = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\content-templates\\default-content.txt");
             return contents;
         }

@@ -35,7 +35,7 @@ namespace JaldeNia
                 {
                     // Overwrites any existing file. Base64 text is ASCII, so the ANSI code page
                     // does not alter it.
-                    var stream = new StreamWriter(file_name,false, Encoding.Default);
+                    using var stream = new StreamWriter(file_name,false, Encoding.Default);
                     stream.WriteLine(CryptoAndCodecs.Base64Encode(data_str));
                     stream.Flush();
                     stream.Close();

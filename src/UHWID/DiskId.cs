@@ -45,7 +45,7 @@ namespace UHWID
 
                 // Builds the path win32_logicaldisk.deviceid="C:". Get() loads its properties
                 // before the indexer is read.
-                var disk1 = new ManagementObject(@"win32_logicaldisk.deviceid=""" + diskLetter + ":\"");
+                using var disk1 = new ManagementObject(@"win32_logicaldisk.deviceid=""" + diskLetter + ":\"");
                 disk1.Get();
                 var ret = disk1["VolumeSerialNumber"].ToString();
                 disk1.Dispose();

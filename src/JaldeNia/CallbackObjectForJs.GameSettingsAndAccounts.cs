@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 namespace JaldeNia
 {
     /// <summary>
-    ///     ///Объект, методы которого вызываются из последующих кнопок
+    /// Объект, методы которого вызываются из последующих кнопок
     /// </summary>
     public partial class CallbackObjectForJs
     {
@@ -23,22 +23,22 @@ namespace JaldeNia
         }
 
         /// <summary>
-        ///     ///Функции работы с игрой
+        /// Функции работы с игрой
         /// </summary>
         public string getCommandLineArgs(string game)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), game);
-            var a = "";
+            var args = "";
             try
             {
-                a = Games.CommandLineArgs((Games.GameType) Enum.Parse(typeof(Games.GameType), game, true));
+                args = Games.CommandLineArgs((Games.GameType) Enum.Parse(typeof(Games.GameType), game, true));
             }
             catch (Exception e)
             {
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);
             }
 
-            return a;
+            return args;
         }
 
         public void setCommandLineArgs(string game, string value)
@@ -95,9 +95,9 @@ namespace JaldeNia
             Logger.Method(MethodBase.GetCurrentMethod(), game, value);
             try
             {
-                var val = (Games.GameType) Enum.Parse(typeof(Games.GameType), game, true);
+                var gameType = (Games.GameType) Enum.Parse(typeof(Games.GameType), game, true);
                 var lang = (Games.Language) Enum.Parse(typeof(Games.Language), value, true);
-                Games.GameLanguage(val, lang);
+                Games.GameLanguage(gameType, lang);
             }
             catch (Exception e)
             {
@@ -108,17 +108,17 @@ namespace JaldeNia
         public bool getIsAutoUpdate(string gameName)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), gameName);
-            var a = false;
+            var isAutoUpdate = false;
             try
             {
-                a = Games.IsAutoUpdate((Games.GameType) Enum.Parse(typeof(Games.GameType), gameName, true));
+                isAutoUpdate = Games.IsAutoUpdate((Games.GameType) Enum.Parse(typeof(Games.GameType), gameName, true));
             }
             catch (Exception e)
             {
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);
             }
 
-            return a;
+            return isAutoUpdate;
         }
 
         public void setIsAutoUpdate(string gameName, bool value)
@@ -182,7 +182,7 @@ namespace JaldeNia
         public bool addLocalGameAccount(string game, string login, string password, string description)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), game, login);
-            var a = false;
+            var added = false;
             try
             {
                 var gameType = (Games.GameType) Enum.Parse(typeof(Games.GameType), game, true);
@@ -197,7 +197,7 @@ namespace JaldeNia
                     });
 
                     Games.LocalAccounts(gameType, localAccounts);
-                    a = true;
+                    added = true;
                 }
             }
             catch (Exception e)
@@ -205,7 +205,7 @@ namespace JaldeNia
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);
             }
 
-            return a;
+            return added;
         }
 
         public void delLocalGameAccount(string game, string login)
@@ -219,7 +219,7 @@ namespace JaldeNia
 
                 localAccounts.RemoveAll(data => data.Login == login);
 
-                if (localAccounts.Count() == 0) localAccounts = null;
+                if (localAccounts.Count == 0) localAccounts = null;
 
                 Games.LocalAccounts(gameType, localAccounts);
             }
@@ -235,8 +235,7 @@ namespace JaldeNia
             try
             {
                 var gameType = (Games.GameType) Enum.Parse(typeof(Games.GameType), game, true);
-                List<Games.LoginPassword> a = null;
-                Games.LocalAccounts(gameType, a);
+                Games.LocalAccounts(gameType, null);
             }
             catch (Exception e)
             {
@@ -247,20 +246,20 @@ namespace JaldeNia
         public string getLocalGameAccounts(string game)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), game);
-            var a = "{}";
+            var accountsJs = "{}";
             try
             {
                 var gameType = (Games.GameType) Enum.Parse(typeof(Games.GameType), game, true);
                 var localAccounts = Games.LocalAccounts(gameType);
                 if (localAccounts != null)
-                    a = JsonConvert.SerializeObject(localAccounts);
+                    accountsJs = JsonConvert.SerializeObject(localAccounts);
             }
             catch (Exception e)
             {
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);
             }
 
-            return a;
+            return accountsJs;
         }
 
         public void getNews(string game, string lang, string callback_function)
@@ -315,7 +314,7 @@ namespace JaldeNia
             Logger.Method(MethodBase.GetCurrentMethod(), callback_function);
             var th = new Thread(delegate()
             {
-                var emptyAnswer = new FrontendAPI.MaccountsHistoryAnswer
+                var answer = new FrontendAPI.MaccountsHistoryAnswer
                 {
                     status = "success",
                     maccount_history = new List<FrontendAPI.MaccountHistory>()
@@ -323,15 +322,15 @@ namespace JaldeNia
                 try
                 {
                     foreach (var history in ListMAccounts.Instance().GetAll())
-                        emptyAnswer.maccount_history.Add(new FrontendAPI.MaccountHistory
+                        answer.maccount_history.Add(new FrontendAPI.MaccountHistory
                         {
                             maccount = history.Login,
                             password = history.Password,
                             count = history.UseCount
                         });
 
-                    var emptyAnswerJs = JsonConvert.SerializeObject(emptyAnswer);
-                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + EscapeForJs(emptyAnswerJs) + "')");
+                    var answerJs = JsonConvert.SerializeObject(answer);
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + EscapeForJs(answerJs) + "')");
                 }
                 catch (Exception e)
                 {
@@ -346,7 +345,7 @@ namespace JaldeNia
             Logger.Method(MethodBase.GetCurrentMethod(), ma_account, callback_function);
             var th = new Thread(delegate()
             {
-                var emptyAnswer = new FrontendAPI.MaccountsHistoryAnswer
+                var answer = new FrontendAPI.MaccountsHistoryAnswer
                 {
                     status = "success",
                     maccount_history = new List<FrontendAPI.MaccountHistory>()
@@ -355,15 +354,15 @@ namespace JaldeNia
                 {
                     ListMAccounts.Instance().Remove(ma_account);
                     foreach (var history in ListMAccounts.Instance().GetAll())
-                        emptyAnswer.maccount_history.Add(new FrontendAPI.MaccountHistory
+                        answer.maccount_history.Add(new FrontendAPI.MaccountHistory
                         {
                             maccount = history.Login,
                             password = history.Password,
                             count = history.UseCount
                         });
 
-                    var emptyAnswerJs = JsonConvert.SerializeObject(emptyAnswer);
-                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + EscapeForJs(emptyAnswerJs) + "')");
+                    var answerJs = JsonConvert.SerializeObject(answer);
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + EscapeForJs(answerJs) + "')");
                 }
                 catch (Exception e)
                 {

@@ -2,17 +2,10 @@ using CefSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CefSharp.WinForms;
-using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
-using Microsoft.Win32;
-using System.Net.Http;
 using System.Threading;
 using static JaldeNia.FrontendAPI;
 using Newtonsoft.Json;
-using System.Security.Cryptography;
-using RestSharp;
-using System.Security.Cryptography.X509Certificates;
 
 namespace JaldeNia
 {
@@ -28,8 +21,8 @@ namespace JaldeNia
 				notify_to_frontend.status = "success";
 				notify_to_frontend.game = game;
 
-				string notifications_to_js = "";
 				string all_json = "";
+				string game_json = "";
 
 
 
@@ -65,7 +58,6 @@ namespace JaldeNia
 							string content_html;
 							notification_tmp.title = notification.title;
 							content_html = notification.content_html;
-							content_html.Replace('"', '"');
 							notification_tmp.content_html = content_html;
 							notification_tmp.date = notification.date;
 							notification_tmp.url = notification.url;
@@ -73,8 +65,6 @@ namespace JaldeNia
 							notification_tmp.unique_id = notification.unique_id;
 							locale_notifications.Add(notification_tmp);
 						}
-						notify_to_frontend.all_notifications = all_notifications;
-
 					}
 				}
 				catch (Exception e)
@@ -84,7 +74,7 @@ namespace JaldeNia
 				}
 
 				notify_to_frontend.all_notifications = locale_notifications;
-				all_json = JObject.FromObject(notify_to_frontend).ToString(Newtonsoft.Json.Formatting.None);
+				game_json = JObject.FromObject(notify_to_frontend).ToString(Newtonsoft.Json.Formatting.None);
 
 				/////////////////////////////// all notification /////////////////////////////////////////
 				notify_to_frontend.status = "success";
@@ -113,8 +103,6 @@ namespace JaldeNia
 							Notify notification_tmp = new Notify();
 							notification_tmp.title = notification.title;
 							string  content_html = notification.content_html;
-							content_html = content_html.Replace('"', '"');
-							content_html = content_html.Replace("'", "'");
 							notification_tmp.content_html = content_html;
 							notification_tmp.date = notification.date;
 							notification_tmp.url = notification.url;
@@ -131,10 +119,10 @@ namespace JaldeNia
 
 				List<Notify> all_sorted_by_date = all_notifications.OrderBy((Notify o) => o.date).ToList(); //Date sorting by string in the default format
 				notify_to_frontend.all_notifications = all_sorted_by_date;
-				notifications_to_js = JObject.FromObject(notify_to_frontend).ToString(Newtonsoft.Json.Formatting.None);
+				all_json = JObject.FromObject(notify_to_frontend).ToString(Newtonsoft.Json.Formatting.None);
 
 
-				string answer_to_js = "[{" + JsonConvert.ToString(game) + ": " + all_json + "},{\"all\":" + notifications_to_js + "}]";
+				string answer_to_js = "[{" + JsonConvert.ToString(game) + ": " + game_json + "},{\"all\":" + all_json + "}]";
 
 				try
 				{

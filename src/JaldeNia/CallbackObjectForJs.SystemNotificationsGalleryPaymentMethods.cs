@@ -12,8 +12,8 @@ namespace JaldeNia
 
     public void getSystemNotifications(string game, string lang, string callback_function)
     {
-      Logger.Method(System.Reflection.MethodBase.GetCurrentMethod(), new object[] { game, lang, callback_function });
-      Thread thread = new Thread(new ThreadStart(() =>
+      Logger.Method(System.Reflection.MethodBase.GetCurrentMethod(), game, lang, callback_function);
+      Thread thread = new Thread(() =>
       {
         SystemNotificationAnswer system_notification_answer = new SystemNotificationAnswer();
         system_notification_answer.status = "error";
@@ -28,17 +28,17 @@ namespace JaldeNia
           string answer = ServerRequest.MakeRequest(Newtonsoft.Json.Linq.JObject.FromObject(get_system_notifications_request).ToString(Newtonsoft.Json.Formatting.None), ServerRequest.system_notification_server, "system_notification");
           if (answer != "")
           {
-            Newtonsoft.Json.Linq.JObject asw = Newtonsoft.Json.Linq.JObject.Parse(answer);
+            Newtonsoft.Json.Linq.JObject parsed = Newtonsoft.Json.Linq.JObject.Parse(answer);
             system_notification_answer.all_system_notifications = new List<SystemNotify>();
-            foreach (dynamic list in asw["system_notifications"])
+            foreach (dynamic notification in parsed["system_notifications"])
             {
               SystemNotify system_notify = new SystemNotify();
-              string content_html = ((string)list.content_html).Replace('"', '"');
-              system_notify.title = (string)list.title;
+              string content_html = (string)notification.content_html;
+              system_notify.title = (string)notification.title;
               system_notify.content_html = content_html;
-              system_notify.date_start = (string)list.date_start;
-              system_notify.date_end = (string)list.date_end;
-              system_notify.unique_id = (string)list.unique_id;
+              system_notify.date_start = (string)notification.date_start;
+              system_notify.date_end = (string)notification.date_end;
+              system_notify.unique_id = (string)notification.unique_id;
               system_notification_answer.all_system_notifications.Add(system_notify);
             }
             system_notification_answer.status = "success";
@@ -50,7 +50,7 @@ namespace JaldeNia
           Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), ex);
         }
 
-        string get = Newtonsoft.Json.Linq.JObject.FromObject(system_notification_answer).ToString(Newtonsoft.Json.Formatting.None);
+        string game_json = Newtonsoft.Json.Linq.JObject.FromObject(system_notification_answer).ToString(Newtonsoft.Json.Formatting.None);
         system_notification_answer.status = "error";
         system_notification_answer.game = "all";
         system_notification_answer.all_system_notifications.Clear();
@@ -64,17 +64,17 @@ namespace JaldeNia
           string answer = ServerRequest.MakeRequest(Newtonsoft.Json.Linq.JObject.FromObject(get_system_notifications_request).ToString(Newtonsoft.Json.Formatting.None), ServerRequest.system_notification_server, "system_notification");
           if (answer != "")
           {
-            Newtonsoft.Json.Linq.JObject asw = Newtonsoft.Json.Linq.JObject.Parse(answer);
+            Newtonsoft.Json.Linq.JObject parsed = Newtonsoft.Json.Linq.JObject.Parse(answer);
             system_notification_answer.all_system_notifications = new List<SystemNotify>();
-            foreach (dynamic list in asw["system_notifications"])
+            foreach (dynamic notification in parsed["system_notifications"])
             {
               SystemNotify system_notify = new SystemNotify();
-              string content_html = ((string)list.content_html).Replace('"', '"');
-              system_notify.title = (string)list.title;
+              string content_html = (string)notification.content_html;
+              system_notify.title = (string)notification.title;
               system_notify.content_html = content_html;
-              system_notify.date_start = (string)list.date_start;
-              system_notify.date_end = (string)list.date_end;
-              system_notify.unique_id = (string)list.unique_id;
+              system_notify.date_start = (string)notification.date_start;
+              system_notify.date_end = (string)notification.date_end;
+              system_notify.unique_id = (string)notification.unique_id;
               system_notification_answer.all_system_notifications.Add(system_notify);
             }
             system_notification_answer.status = "success";
@@ -87,9 +87,9 @@ namespace JaldeNia
         }
 
 
-        string get_all = Newtonsoft.Json.Linq.JObject.FromObject(system_notification_answer).ToString(Newtonsoft.Json.Formatting.None);
+        string all_json = Newtonsoft.Json.Linq.JObject.FromObject(system_notification_answer).ToString(Newtonsoft.Json.Formatting.None);
 
-        string cb_full_string = "[{" + Newtonsoft.Json.JsonConvert.ToString(game) + ":" + get + "},{\"all\":" + get_all + "}]";
+        string cb_full_string = "[{" + Newtonsoft.Json.JsonConvert.ToString(game) + ":" + game_json + "},{\"all\":" + all_json + "}]";
         try
         {
           Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(cb_full_string) + ")");
@@ -98,17 +98,16 @@ namespace JaldeNia
         {
           Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), ex);
         }
-      }));
+      });
 
       thread.Start();
     }
 
     public void getGallery(string game, string lang, string callback_function)
     {
-      Logger.Method(System.Reflection.MethodBase.GetCurrentMethod(), new object[] { game, lang, callback_function });
-      Thread thread = new Thread(new ThreadStart(() =>
+      Logger.Method(System.Reflection.MethodBase.GetCurrentMethod(), game, lang, callback_function);
+      Thread thread = new Thread(() =>
       {
-        string get = "";
         GalleryAnswer gallery_answer = new GalleryAnswer();
         gallery_answer.status = "error";
         gallery_answer.game = game;
@@ -139,18 +138,18 @@ namespace JaldeNia
             Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), ex);
           }
         }
-        get = Newtonsoft.Json.Linq.JObject.FromObject(gallery_answer).ToString(Newtonsoft.Json.Formatting.None);
-        Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(get) + ")");
-      }));
+        string gallery_json = Newtonsoft.Json.Linq.JObject.FromObject(gallery_answer).ToString(Newtonsoft.Json.Formatting.None);
+        Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(gallery_json) + ")");
+      });
 
       thread.Start();
     }
 
     public void getPaymentSystemMethods(string callback_function)
     {
-      Logger.Method(System.Reflection.MethodBase.GetCurrentMethod(), new object[] { callback_function });
+      Logger.Method(System.Reflection.MethodBase.GetCurrentMethod(), callback_function);
 
-      Thread thread = new Thread(new ThreadStart(() =>
+      Thread thread = new Thread(() =>
       {
         try
         {
@@ -170,7 +169,7 @@ namespace JaldeNia
           Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), ex);
         }
 
-      }));
+      });
 
       thread.Start();
     }

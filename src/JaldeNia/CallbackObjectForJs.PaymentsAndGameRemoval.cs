@@ -18,40 +18,40 @@ namespace JaldeNia
     {
         public void makePayment(string payment_method, string summ, string callback_function)
         {
-            Logger.Method(MethodBase.GetCurrentMethod(), new[] { payment_method, summ, callback_function });
+            Logger.Method(MethodBase.GetCurrentMethod(), payment_method, summ, callback_function);
 
             Thread t = new Thread(() =>
             {
                 try
                 {
-                    string gameJson = "";
+                    string response = "";
 
-                    RestRequest RRequestJson = new RestRequest("app/checkout");
+                    RestRequest request = new RestRequest("app/checkout");
 
-                    RRequestJson.AddCookie("session_id", ListMAccounts.Instance().GetActiveMA().SessionId);
+                    request.AddCookie("session_id", ListMAccounts.Instance().GetActiveMA().SessionId);
 
-                    RRequestJson.AddCookie("id_mw", ListMAccounts.Instance().GetActiveMA().SessionId);
-                    RRequestJson.AddParameter("launcher_key", Settings.ApiLauncherKey);
-                    RRequestJson.AddParameter("secret_key", Settings.ApiSecretKey);
-                    RRequestJson.AddParameter("hwid", UserFunctions.GetHardwareUid());
-                    RRequestJson.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
+                    request.AddCookie("id_mw", ListMAccounts.Instance().GetActiveMA().SessionId);
+                    request.AddParameter("launcher_key", Settings.ApiLauncherKey);
+                    request.AddParameter("secret_key", Settings.ApiSecretKey);
+                    request.AddParameter("hwid", UserFunctions.GetHardwareUid());
+                    request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
 
-                    RRequestJson.AddParameter("sum", summ);
-                    RRequestJson.AddParameter("payment_method", payment_method);
-                    RRequestJson.AddParameter("type", 1);
-                    RRequestJson.AddParameter("sid", Form1.global_game_server);
+                    request.AddParameter("sum", summ);
+                    request.AddParameter("payment_method", payment_method);
+                    request.AddParameter("type", 1);
+                    request.AddParameter("sid", Form1.global_game_server);
 
-                    gameJson = ServerRequest.MakeApiRequest(RRequestJson);
+                    response = ServerRequest.MakeApiRequest(request);
 
-                    if (gameJson.Equals(""))
+                    if (response.Equals(""))
                         return;
 
-                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + JsonConvert.ToString(gameJson, '\'') + ")");
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + JsonConvert.ToString(response, '\'') + ")");
 
-                    dynamic Jo = JObject.Parse(gameJson);
+                    dynamic checkout = JObject.Parse(response);
 
-                    string response_link = (string)Jo.location;
-                    dynamic response_data = Jo.post;
+                    string response_link = (string)checkout.location;
+                    dynamic response_data = checkout.post;
 
                     if (response_link == null || response_link.Equals(""))
                         return;
@@ -61,9 +61,8 @@ namespace JaldeNia
                         // POST
                         string html = "<html><head><title>Redirecting...</title></head><body>";
                         html += "<form action='" + response_link + "' id='redirect_form' method='POST'>";
-                        if (response_data != null)
-                            foreach (dynamic post in response_data)
-                                html += "<input type='hidden' name='" + (string)post.Name + "' value='" + HttpUtility.HtmlAttributeEncode((string)post.Value) + "'>";
+                        foreach (dynamic post in response_data)
+                            html += "<input type='hidden' name='" + (string)post.Name + "' value='" + HttpUtility.HtmlAttributeEncode((string)post.Value) + "'>";
                         html += "</form><script>setTimeout(function() {document.getElementById('redirect_form').submit()},200)</script>";
 
                         if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\temp\\")) Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\temp\\");
@@ -94,31 +93,31 @@ namespace JaldeNia
 
         public void buyInGame(string count, string account_name, string char_name, int type_id, string callback_function)
         {
-            Logger.Method(MethodBase.GetCurrentMethod(), new object[] { count, account_name, char_name, type_id, callback_function });
+            Logger.Method(MethodBase.GetCurrentMethod(), count, account_name, char_name, type_id, callback_function);
 
             Thread t = new Thread(() =>
             {
                 try
                 {
-                    string gameJson = "";
+                    string response = "";
 
-                    RestRequest RRequestJson = new RestRequest("app/buy_in_game_currency");
+                    RestRequest request = new RestRequest("app/buy_in_game_currency");
 
-                    RRequestJson.AddCookie("session_id", ListMAccounts.Instance().GetActiveMA().SessionId);
+                    request.AddCookie("session_id", ListMAccounts.Instance().GetActiveMA().SessionId);
 
-                    RRequestJson.AddCookie("id_mw", ListMAccounts.Instance().GetActiveMA().SessionId);
-                    RRequestJson.AddParameter("launcher_key", Settings.ApiLauncherKey);
-                    RRequestJson.AddParameter("secret_key", Settings.ApiSecretKey);
-                    RRequestJson.AddParameter("hwid", UserFunctions.GetHardwareUid());
-                    RRequestJson.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
-                    RRequestJson.AddParameter("count", count);
-                    RRequestJson.AddParameter("account_name", account_name);
-                    RRequestJson.AddParameter("char_name", char_name);
-                    RRequestJson.AddParameter("type_id", type_id);
-                    RRequestJson.AddParameter("sid", Form1.global_game_server);
+                    request.AddCookie("id_mw", ListMAccounts.Instance().GetActiveMA().SessionId);
+                    request.AddParameter("launcher_key", Settings.ApiLauncherKey);
+                    request.AddParameter("secret_key", Settings.ApiSecretKey);
+                    request.AddParameter("hwid", UserFunctions.GetHardwareUid());
+                    request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
+                    request.AddParameter("count", count);
+                    request.AddParameter("account_name", account_name);
+                    request.AddParameter("char_name", char_name);
+                    request.AddParameter("type_id", type_id);
+                    request.AddParameter("sid", Form1.global_game_server);
 
-                    gameJson = ServerRequest.MakeApiRequest(RRequestJson);
-                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + JsonConvert.ToString(gameJson, '\'') + ")");
+                    response = ServerRequest.MakeApiRequest(request);
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + JsonConvert.ToString(response, '\'') + ")");
                 }
                 catch (System.Exception e)
                 {
@@ -131,7 +130,7 @@ namespace JaldeNia
 
         private void DeleteTempFiles(string folder)
         {
-            Logger.Method(MethodBase.GetCurrentMethod(), new[] { folder });
+            Logger.Method(MethodBase.GetCurrentMethod(), folder);
 
             try
             {
@@ -190,7 +189,7 @@ namespace JaldeNia
 
         public void removeGame(string gameName, string callback_function_percent, string callback_function_done)
         {
-            Logger.Method(MethodBase.GetCurrentMethod(), new[] { gameName, callback_function_percent, callback_function_done });
+            Logger.Method(MethodBase.GetCurrentMethod(), gameName, callback_function_percent, callback_function_done);
 
             Games.GameType gameType;
             try
@@ -267,13 +266,13 @@ namespace JaldeNia
 
         public int getCountFiles(string directory)
         {
-            Logger.Method(MethodBase.GetCurrentMethod(), new[] { directory });
+            Logger.Method(MethodBase.GetCurrentMethod(), directory);
             return Directory.GetFiles(directory, "*.*", SearchOption.AllDirectories).Length;
         }
 
         public string getGameContentBlock(string game)
         {
-            Logger.Method(MethodBase.GetCurrentMethod(), new[] { game });
+            Logger.Method(MethodBase.GetCurrentMethod(), game);
             string template = AppDomain.CurrentDomain.BaseDirectory + "\\content-templates\\" + game + "-content.txt";
             string contents = File.Exists(template) ? File.ReadAllText(template) : "";
             if (contents == "") contents = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\content-templates\\default-content.txt");

@@ -37,7 +37,7 @@ namespace JaldeNia
                 is_release = 0
             }).ToString(Formatting.None);
             string response = ServerRequest.MakeRequest(request_body, ServerRequest.get_game_update, gameType.ToString() + "_list_of_files");
-            if ((response == ""))
+            if (response == "")
             {
                 Logger.Debug("Ошибка при получении списка файлов");
                 return files_to_update;
@@ -47,7 +47,7 @@ namespace JaldeNia
                 JObject jObject = JObject.Parse(response);
                 bool need_update = false;
                 dynamic result_json_files_arr = jObject["result_json_files_arr"];
-                if ((((object)result_json_files_arr) == null))
+                if ((object)result_json_files_arr == null)
                 {
                     Logger.Debug("На сервере нет файлов");
                     return files_to_update;
@@ -68,7 +68,7 @@ namespace JaldeNia
                 {
                     try
                     {
-                        string delete_path = (string)(game_folder + @"\" + file_path.local_name);
+                        string delete_path = game_folder + @"\" + file_path.local_name;
                         if (IsInsideGameFolder(game_folder, delete_path) && File.Exists(delete_path))
                         {
                             Logger.Debug("Игра, " + gameType.ToString() + ", обнаружен файл для удаления " + file_path.local_name + ", удаляем");
@@ -101,7 +101,7 @@ namespace JaldeNia
                                 else
                                 {
                                     string local_md5 = CryptoAndCodecs.ComputeMD5Checksum(game_folder + @"\" + file_data.local_name);
-                                    if (!(local_md5.Equals((string)file_data.md5_hash)))
+                                    if (!local_md5.Equals((string)file_data.md5_hash))
                                     {
                                         need_update = true;
                                         Logger.Debug("full Не совпадает хэш " + game_folder + @"\" + file_data.local_name);
@@ -132,14 +132,14 @@ namespace JaldeNia
                                 }
                                 else
                                 {
-                                    string local_time = ((DateTimeOffset)(DateTime)File.GetLastWriteTime(game_folder + @"\" + file_data.local_name)).ToUnixTimeSeconds().ToString();
+                                    string local_time = ((DateTimeOffset)File.GetLastWriteTime(game_folder + @"\" + file_data.local_name)).ToUnixTimeSeconds().ToString();
                                     string file_time_last_writed = file_data.file_time_last_writed;
-                                    if (!(local_time.Equals(file_time_last_writed) == true) && Math.Abs(int.Parse(file_time_last_writed) - int.Parse(local_time)) > 3)
+                                    if (!local_time.Equals(file_time_last_writed) && Math.Abs(int.Parse(file_time_last_writed) - int.Parse(local_time)) > 3)
                                     {
                                         if (file_data.is_important == 1)
                                         {
                                             string md5Local = CryptoAndCodecs.ComputeMD5Checksum(game_folder + @"\" + file_data.local_name);
-                                            if (!(md5Local.Equals((string)file_data.md5_hash)))
+                                            if (!md5Local.Equals((string)file_data.md5_hash))
                                             {
                                                 need_update = true;
                                                 Logger.Debug("fast Не совпадает хэш " + game_folder + @"\" + file_data.local_name);
@@ -161,16 +161,16 @@ namespace JaldeNia
                                 }
                                 else
                                 {
-                                    string local_time = ((DateTimeOffset)(DateTime)File.GetLastWriteTime(game_folder + @"\" + file_data.local_name)).ToUnixTimeSeconds().ToString();
+                                    string local_time = ((DateTimeOffset)File.GetLastWriteTime(game_folder + @"\" + file_data.local_name)).ToUnixTimeSeconds().ToString();
                                     string file_time_last_writed = file_data.file_time_last_writed;
-                                    if (!(local_time.Equals(file_time_last_writed) == true) && Math.Abs(int.Parse(file_time_last_writed) - int.Parse(local_time)) > 3)
+                                    if (!local_time.Equals(file_time_last_writed) && Math.Abs(int.Parse(file_time_last_writed) - int.Parse(local_time)) > 3)
                                     {
                                         if (file_data.is_important == 1)
                                         {
                                             if (file_data.size < 1048576)
                                             {
                                                 string md5Local = CryptoAndCodecs.ComputeMD5Checksum(game_folder + @"\" + file_data.local_name);
-                                                if (!(md5Local.Equals((string)file_data.md5_hash)))
+                                                if (!md5Local.Equals((string)file_data.md5_hash))
                                                 {
                                                     need_update = true;
                                                     Logger.Debug("Не совпадает хэш " + game_folder + @"\" + file_data.local_name);
@@ -231,7 +231,7 @@ namespace JaldeNia
         /// </summary>
         public void updateGame(string gameName, string check_mode, string callback_function_percent, string callback_function_done)
         {
-            Logger.Method(MethodBase.GetCurrentMethod(), new[] { gameName, check_mode, callback_function_percent, callback_function_done });
+            Logger.Method(MethodBase.GetCurrentMethod(), gameName, check_mode, callback_function_percent, callback_function_done);
 
             try
             {

@@ -3,17 +3,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using System;
-using System.Diagnostics;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace JaldeNia
 {
@@ -28,10 +21,9 @@ namespace JaldeNia
 		{
 			Logger.Method(MethodBase.GetCurrentMethod(), value);
 			StringBuilder stringBuilder = new StringBuilder(value.Length);
-			string text = value;
-			for (int i = 0; i < text.Length; i++)
+			for (int i = 0; i < value.Length; i++)
 			{
-				char c = text[i];
+				char c = value[i];
 				switch (c)
 				{
 					case '/':
@@ -114,27 +106,27 @@ namespace JaldeNia
                         // saved answer.
                         throw new Exception("bad.internet.connection");
                     }
-                    dynamic val = JObject.Parse(text);
+                    dynamic reply = JObject.Parse(text);
                     // The page must pass auth_token and one of available_methods back to
                     // get2FACode and verify2FA.
-                    if ((string)val.status == "2fa_required")
+                    if ((string)reply.status == "2fa_required")
                     {
                         string value = JsonConvert.SerializeObject(new
                         {
-                            status = val.status,
+                            status = reply.status,
                             text = "2fa.required",
-                            available_methods = val.available_methods,
-                            auth_token = val.auth_token
+                            available_methods = reply.available_methods,
+                            auth_token = reply.auth_token
                         });
                         Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(value) + ")");
                     }
-                    else if ((string)val.status == "danger")
+                    else if ((string)reply.status == "danger")
                     {
                         string value = JsonConvert.SerializeObject(new
                         {
-                            status = val.status,
-                            text = val.text,
-                            input = val.input
+                            status = reply.status,
+                            text = reply.text,
+                            input = reply.input
                         });
                         Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(value) + ")");
                     }
@@ -150,10 +142,10 @@ namespace JaldeNia
                     Logger.Exception(MethodBase.GetCurrentMethod(), ex);
                     // The fallback needs both the login and the password to match a saved account,
                     // so a wrong password never reaches offline mode.
-                    ListMAccounts.MAAccount mAAccount = ListMAccounts.Instance().GetAll().Find((ListMAccounts.MAAccount x) => x.Login == email && x.Password == password);
-                    if (mAAccount != null)
+                    ListMAccounts.MAAccount savedAccount = ListMAccounts.Instance().GetAll().Find((ListMAccounts.MAAccount x) => x.Login == email && x.Password == password);
+                    if (savedAccount != null)
                     {
-                        Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(mAAccount.ServerAnswer) + ")");
+                        Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(savedAccount.ServerAnswer) + ")");
                         // The page receives the saved answer first. Offline mode is switched on
                         // only after this 10-second wait, which blocks this worker thread and not
                         // the UI.
@@ -199,13 +191,13 @@ namespace JaldeNia
                         })) + ")");
                         return;
                     }
-                    dynamic val = JObject.Parse(text);
+                    dynamic reply = JObject.Parse(text);
                     // Only status, text and time_show are forwarded to the page.
                     string value = JsonConvert.SerializeObject(new
                     {
-                        status = val.status,
-                        text = val.text,
-                        time_show = val.time_show
+                        status = reply.status,
+                        text = reply.text,
+                        time_show = reply.time_show
                     });
                     Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(value) + ")");
                 }
@@ -251,15 +243,15 @@ namespace JaldeNia
                         // Returning here stops an empty response from reaching JObject.Parse.
                         return;
                     }
-                    dynamic val = JObject.Parse(text);
+                    dynamic reply = JObject.Parse(text);
                     // Any status other than success, including errors from the code check, is
                     // forwarded with only status and text.
-                    if ((string)val.status != "success")
+                    if ((string)reply.status != "success")
                     {
                         string value = JsonConvert.SerializeObject(new
                         {
-                            status = val.status,
-                            text = val.text
+                            status = reply.status,
+                            text = reply.text
                         });
                         Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToScriptString(value) + ")");
                     }

@@ -1,15 +1,9 @@
 using CefSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 using System;
 using System.Net;
-using System.Net.Sockets;
-using System.Windows.Forms;
 
-/// <summary>
-/// The Callback Object For Js
-/// </summary>
 namespace JaldeNia
 {
     /// <summary>
@@ -62,7 +56,7 @@ namespace JaldeNia
                     Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), e);
 
                     Form1.daily_rewards_info = "false";
-                    Games.CanDownloadGamePassword = bool.Parse("false");
+                    Games.CanDownloadGamePassword = false;
                 }
 
                 Logger.Debug("daily_rewards_info: " + Form1.daily_rewards_info);

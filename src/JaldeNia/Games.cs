@@ -1,5 +1,4 @@
 using CefSharp;
-using CefSharp.WinForms;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -11,7 +10,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using JaldeNia;
 using Serilog;
 
 namespace JaldeNia
@@ -147,9 +145,9 @@ namespace JaldeNia
 
                     // In option.ini, IsNative True maps to ru and False maps to en. A missing or
                     // unparsable value leaves the result as none.
-                    if (Boolean.TryParse(iniFile.Read("IsNative", "Control"), out bool myActive))
+                    if (Boolean.TryParse(iniFile.Read("IsNative", "Control"), out bool isNative))
                     {
-                        lang = myActive ? Language.ru : Language.en;
+                        lang = isNative ? Language.ru : Language.en;
                     }
                 }
                 else
@@ -166,9 +164,9 @@ namespace JaldeNia
 
                     // The LanguageSet codes are 0 for ko, 1 for en, 4 for cn and 8 for ru. Any
                     // other number is read as ru.
-                    if (Int32.TryParse(iniFile.Read("Language", "LanguageSet"), out int mySetVar))
+                    if (Int32.TryParse(iniFile.Read("Language", "LanguageSet"), out int languageSet))
                     {
-                        switch (mySetVar)
+                        switch (languageSet)
                         {
                             case 0:
                                 lang = Language.ko;
@@ -281,7 +279,7 @@ namespace JaldeNia
             {
                 // Only the game currently selected in the UI is reported to the page, by its
                 // status name.
-                CefSharp.WebBrowserExtensions.ExecuteScriptAsync(Form1.chromeBrowser, "activeGameStatusChanged('" + status.ToString() + "')");
+                Form1.chromeBrowser.ExecuteScriptAsync("activeGameStatusChanged('" + status.ToString() + "')");
             }
         }
 
@@ -448,7 +446,7 @@ namespace JaldeNia
                         {
                             // The account name is JSON-serialised so any quotes or backslashes in
                             // it stay inside a valid JavaScript string literal.
-                            CefSharp.WebBrowserExtensions.ExecuteScriptAsync(Form1.chromeBrowser, "changeTransferedAccountPassword(" + JsonConvert.SerializeObject(account) + ")");
+                            Form1.chromeBrowser.ExecuteScriptAsync("changeTransferedAccountPassword(" + JsonConvert.SerializeObject(account) + ")");
                             // This is the only path that returns false. Every other path returns
                             // true, even when Start throws, because that exception is only logged.
                             return false;

@@ -1,5 +1,4 @@
 using System;
-using JaldeNia;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -13,7 +12,7 @@ namespace JaldeNia
     /// </summary>
     internal class CacheStorage
     {
-        private static readonly string _cashDir = AppDomain.CurrentDomain.BaseDirectory + "\\cache\\";
+        private static readonly string _cacheDir = AppDomain.CurrentDomain.BaseDirectory + "\\cache\\";
         private static readonly object _locker = new object();
 
         /// <summary>Добавляет в кэш строку на указанное имя файла. Кэш хранится в формате BASE64</summary>
@@ -26,9 +25,9 @@ namespace JaldeNia
             try
             {
                 // Creates the folder when it is absent, and does nothing when it exists.
-                Directory.CreateDirectory(_cashDir);
+                Directory.CreateDirectory(_cacheDir);
 
-                var file_name = _cashDir + cache_file + ".bin";
+                var file_name = _cacheDir + cache_file + ".bin";
 
                 // The lock orders reads and writes within this process only.
                 lock (_locker)
@@ -38,7 +37,6 @@ namespace JaldeNia
                     using var stream = new StreamWriter(file_name,false, Encoding.Default);
                     stream.WriteLine(CryptoAndCodecs.Base64Encode(data_str));
                     stream.Flush();
-                    stream.Close();
                 }
             }
             catch (Exception ex)
@@ -61,10 +59,9 @@ namespace JaldeNia
 
             try
             {
-                var file_name = _cashDir + cache_file + ".bin";
+                var file_name = _cacheDir + cache_file + ".bin";
 
                 var i = 0;
-                ret_val = "";
 
                 if (File.Exists(file_name))
                 {

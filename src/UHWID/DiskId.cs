@@ -24,9 +24,9 @@ namespace UHWID
                 // With no letter given, the first drive that is ready is used.
                 if (String.IsNullOrEmpty(diskLetter))
                 {
-                    var driveInfo = DriveInfo.GetDrives();
+                    var drives = DriveInfo.GetDrives();
 
-                    foreach (var disk in driveInfo)
+                    foreach (var disk in drives)
                     {
                         if (disk.IsReady)
                         {
@@ -45,12 +45,11 @@ namespace UHWID
 
                 // Builds the path win32_logicaldisk.deviceid="C:". Get() loads its properties
                 // before the indexer is read.
-                using var disk1 = new ManagementObject(@"win32_logicaldisk.deviceid=""" + diskLetter + ":\"");
-                disk1.Get();
-                var ret = disk1["VolumeSerialNumber"].ToString();
-                disk1.Dispose();
+                using var logicalDisk = new ManagementObject(@"win32_logicaldisk.deviceid=""" + diskLetter + ":\"");
+                logicalDisk.Get();
+                var serialNumber = logicalDisk["VolumeSerialNumber"].ToString();
 
-                return ret;
+                return serialNumber;
             }
             catch (Exception ex)
             {

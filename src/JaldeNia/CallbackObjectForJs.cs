@@ -50,17 +50,17 @@ namespace JaldeNia
                         // names are treated as server ids, and each must parse as an int. A
                         // non-numeric name throws, which lands in the catch, and then the callback
                         // is never invoked.
-                        foreach (dynamic stuff in parsed)
+                        foreach (dynamic group in parsed)
                         {
-                            foreach (dynamic stuff2 in stuff.Value)
+                            foreach (dynamic subgroup in group.Value)
                             {
-                                foreach (dynamic stuff3 in stuff2.Value)
+                                foreach (dynamic server in subgroup.Value)
                                 {
                                     // If no entry matches the current server, name keeps its
                                     // default, but id is still filled in below.
-                                    if (Form1.global_game_server == int.Parse(stuff3.Name))
+                                    if (Form1.global_game_server == int.Parse(server.Name))
                                     {
-                                        gcs.name = stuff3.Value.name.Value;
+                                        gcs.name = server.Value.name.Value;
                                     }
                                 }
                             }

@@ -15,7 +15,7 @@ namespace JaldeNia
         private DateTime lastSpeedCalculateTime = DateTime.Now;
         private TimeSpan updateDuration = new TimeSpan(0, 0, 5);
         private long lastProcessedSizeForSpeedCalc = 0;
-        private readonly FrontendAPI.GameLoadPercent get_game_load_percent = new FrontendAPI.GameLoadPercent();
+        private readonly FrontendAPI.GameLoadPercent load_percent = new FrontendAPI.GameLoadPercent();
 
         private string getGameLoadPercent(Games.GameType gameType)
         {
@@ -52,37 +52,37 @@ namespace JaldeNia
                 {
                     // Converts bytes per second to megabits per second, e.g. 5 MiB gained over 2 s
                     // is 2.5 MiB/s, shown as 20.
-                    get_game_load_percent.speed = Convert.ToDouble((((float)(processed_size[gameType] - lastProcessedSizeForSpeedCalc) / timeElapsed.TotalSeconds) / 1024d / 1024d) * 8);
+                    load_percent.speed = Convert.ToDouble((((float)(processed_size[gameType] - lastProcessedSizeForSpeedCalc) / timeElapsed.TotalSeconds) / 1024d / 1024d) * 8);
                     lastProcessedSizeForSpeedCalc = processed_size[gameType];
                     lastSpeedCalculateTime = DateTime.Now;
 
                     // Remaining MiB divided by speed in MiB/s, e.g. 100 MiB left at 20 Mbit/s
                     // gives 40 s.
-                    TimeSpan time_left_ = new TimeSpan(0, 0, Convert.ToInt32((((total_size[gameType] - processed_size[gameType]) / 1024f) / 1024f) / (get_game_load_percent.speed / 8)));
+                    TimeSpan time_left = new TimeSpan(0, 0, Convert.ToInt32((((total_size[gameType] - processed_size[gameType]) / 1024f) / 1024f) / (load_percent.speed / 8)));
                     // Near completion, the estimate refreshes every 2 seconds.
-                    if(time_left_.TotalSeconds < 50)
+                    if(time_left.TotalSeconds < 50)
                     {
                         updateDuration = new TimeSpan(0, 0, 2);
                     }
-                    get_game_load_percent.time_left = time_left_.ToString();
+                    load_percent.time_left = time_left.ToString();
                 }
                 else if(processed_size[gameType] == total_size[gameType])
                 {
-                    get_game_load_percent.speed = 0;
-                    get_game_load_percent.time_left = TimeSpan.Zero.ToString();
+                    load_percent.speed = 0;
+                    load_percent.time_left = TimeSpan.Zero.ToString();
                 }
 
-                get_game_load_percent.percent = real_percent;
-                get_game_load_percent.bytes_downloaded = processed_size[gameType];
-                get_game_load_percent.bytes_total = total_size[gameType];
-                get_game_load_percent.files_left = files_left[gameType];
+                load_percent.percent = real_percent;
+                load_percent.bytes_downloaded = processed_size[gameType];
+                load_percent.bytes_total = total_size[gameType];
+                load_percent.files_left = files_left[gameType];
 
-                if (get_game_load_percent.bytes_downloaded < 0 || get_game_load_percent.bytes_downloaded > get_game_load_percent.bytes_total)
+                if (load_percent.bytes_downloaded < 0 || load_percent.bytes_downloaded > load_percent.bytes_total)
                 {
-                    get_game_load_percent.bytes_downloaded = 0;
+                    load_percent.bytes_downloaded = 0;
                 }
 
-                percent = JObject.FromObject(get_game_load_percent).ToString(Formatting.None);
+                percent = JObject.FromObject(load_percent).ToString(Formatting.None);
             }
             catch(Exception e)
             {
